@@ -1,0 +1,47 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using Tools.CQ.LI.Maths;
+using Xunit;
+
+// ProductStatistics.dataFilePath is static and the delays measure wall time, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    public class DelayTests
+    {
+        public static TheoryData<Action<int>> Delays => new TheoryData<Action<int>>
+        {
+            PrecisionDelay.DelayMilliseconds,
+            PreciseDelay.SpinWait,
+            PreciseDelay.BusyWait,
+            PreciseDelay.AdaptiveDelay,
+            ms => PreciseDelay.SpinWaitWithCancellation(ms, CancellationToken.None),
+        };
+
+        [Theory]
+        [MemberData(nameof(Delays))]
+        public void EachDelayWaitsAtLeastTheTimeAskedAndRejectsOutOfRange(Action<int> delay)
+        {
+            foreach (var ms in new[] { 1, 30 })
+            {
+                var sw = Stopwatch.StartNew();
+                delay(ms);
+                // Whole milliseconds are counted, so a wait may end up to 1 ms early.
+                Assert.True(sw.Elapsed.TotalMilliseconds >= ms - 1, $"{ms} ms asked, {sw.Elapsed.TotalMilliseconds} ms waited");
+            }
+            Assert.Throws<ArgumentOutOfRangeException>(() => delay(0));
+            Assert.Throws<ArgumentOutOfRangeException>(() => delay(1001));
+        }
+
+        [Fact]
+        public void SpinWaitWithCancellationTellsTimeoutFromCancel()
+        {
+            Assert.True(PreciseDelay.SpinWaitWithCancellation(5, CancellationToken.None));
+
+            using var cts = new CancellationTokenSource(20);
+            Assert.False(PreciseDelay.SpinWaitWithCancellation(1000, cts.Token));
+        }
+    }
+}
