@@ -79,6 +79,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 平均节拍
         /// </summary>
+        [JsonProperty]
         public float AveragePeriod
         {
             get { return _averagePeriod; }
@@ -106,6 +107,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 产品测试周期
         /// </summary>
+        [JsonProperty]
         public float CycleTime
         {
             get { return _cycleTime; }
@@ -121,6 +123,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 优品数量
         /// </summary>
+        [JsonProperty]
         public long GoCount
         {
             get { return _goCount; }
@@ -135,6 +138,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 物料搬运时间
         /// </summary>
+        [JsonProperty]
         public float MovingTime
         {
             get { return _movingTime; }
@@ -148,6 +152,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 计划数量
         /// </summary>
+        [JsonProperty]
         public long PlanCount
         {
             get { return _planCount; }
@@ -177,6 +182,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 测试时间
         /// </summary>
+        [JsonProperty]
         public float TestingTime
         {
             get { return _testingTime; }
@@ -189,6 +195,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 测试总数
         /// </summary>
+        [JsonProperty]
         public long TotalCount
         {
             get { return _totalCount; }
@@ -200,6 +207,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 平均UPH
         /// </summary>
+        [JsonProperty]
         public float UnitsPerHour
         {
             get { return _unitsPerHour; }
@@ -301,9 +309,9 @@ namespace Tools.CQ.LI.Maths
             TotalCount = total;
 
             // Incremental mean: with average 100, a new cycle of 130 and total 4, the average
-            // becomes 107.5. total of zero gives a division by zero in float, producing infinity
-            // or NaN.
-            AveragePeriod += (cycle - AveragePeriod) / total;
+            // becomes 107.5.
+            if (total > 0)
+                AveragePeriod += (cycle - AveragePeriod) / total;
             if (cycle > 0)
                 CurrentUPH = (float)3600000f / cycle; // 每小时放产品数量
 
