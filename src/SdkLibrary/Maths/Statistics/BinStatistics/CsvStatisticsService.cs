@@ -1,7 +1,9 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text;
 
 namespace SdkLibrary.Maths.Statistics.BinStatistics
 {
@@ -11,12 +13,11 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
     public class CsvStatisticsService
     {
         /// <summary>
-        /// Each site has exactly one entry after Initialize; CollectTested silently ignores a site
-        /// with no entry, which is the case after ClearData until Initialize runs again.
+        /// Each site has exactly one entry after Initialize and after ClearData.
         /// </summary>
-        List<DeviceStatistic> DeviceStatistics { get; set; }       // 设备统计
-        List<BinInformation> SoftwareBinInformation { get; set; }   // 软BIN核信息
-        List<BinInformation> HardwareBinInformation { get; set; }  // 硬BIN核信息
+        public List<DeviceStatistic> DeviceStatistics { get; set; }       // 设备统计
+        public List<BinInformation> SoftwareBinInformation { get; set; }   // 软BIN核信息
+        public List<BinInformation> HardwareBinInformation { get; set; }  // 硬BIN核信息
 
         private string _filePath = "CsvStatisticsServiceData.json";
 
@@ -56,27 +57,34 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
                 // the caller passes zero or negative counts.
                 device.Yieid = (float)device.TotalPassed / device.TotalTested * 100;
             }
+            Save();
         }
 
-        public void CollectSoftwareBin(Site siteName) 
+        public void CollectSoftwareBin(Site siteName, string binNo = "Bin[1]", string binType = "P PASS", string binDescription = "描述信息", int count = 1) 
         {
-            var binNo = "Bin[1]";
-            var binType = "P PASS";
-            var binDescription = "描述信息";
-            var count = 1;
+            CollectBin(SoftwareBinInformation, siteName, binNo, binType, binDescription, count);
+        }
+
+        public void CollectHardwareBin(Site siteName, string binNo = "Bin[1]", string binType = "P PASS", string binDescription = "描述信息", int count = 1) 
+        {
+            CollectBin(HardwareBinInformation, siteName, binNo, binType, binDescription, count);
+        }
+
+        private void CollectBin(List<BinInformation> binInformation, Site siteName, string binNo, string binType, string binDescription, int count)
+        {
             // A bin row is keyed by site, bin number and type together; the same bin number under
             // another site or type is a separate row.
-            var binInfo = SoftwareBinInformation.FirstOrDefault(b => b.SiteName == siteName && b.SoftwareBinNo == binNo && b.BinType == binType);
+            var binInfo = binInformation.FirstOrDefault(b => b.SiteName == siteName && b.SoftwareBinNo == binNo && b.BinType == binType);
             if (binInfo != null)
             {
                 binInfo.BinCount += count;
-                // Percentages are shares of all software bins across every site, so every row must
-                // be recalculated whenever any count changes, not just this one.
-                UpdateBinningPercentage();
+                // Percentages are shares of all bins of the same kind across every site, so every
+                // row must be recalculated whenever any count changes, not just this one.
+                UpdateBinningPercentage(binInformation);
             }
             else
             {
-                SoftwareBinInformation.Add(new BinInformation
+                binInformation.Add(new BinInformation
                 {
                     SiteName = siteName,
                     SoftwareBinNo = binNo,
@@ -85,37 +93,51 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
                     BinCount = count,
                     BinningPercentage = 0
                 });
-                UpdateBinningPercentage();
+                UpdateBinningPercentage(binInformation);
             }
+            Save();
         }
-        public void CollectHardwareBin(Site siteName) 
-        {
 
-        }
         public void LoadFromJson(string filePath)
         {
+            if (File.Exists(filePath))
+            {
+                var data = JsonConvert.DeserializeObject<CsvStatisticsService>(File.ReadAllText(filePath));
+                if (data != null)
+                {
+                    DeviceStatistics = data.DeviceStatistics;
+                    SoftwareBinInformation = data.SoftwareBinInformation;
+                    HardwareBinInformation = data.HardwareBinInformation;
+                }
+            }
         }
 
         private void SaveToJson(string filePath)
         {
+            File.WriteAllText(filePath, JsonConvert.SerializeObject(this, Formatting.Indented));
+        }
+
+        // 每次统计后保存JSON，并在同目录输出同名CSV
+        private void Save()
+        {
+            SaveToJson(_filePath);
+            OutCsvFile(Path.ChangeExtension(_filePath, ".csv"));
         }
 
         /// <summary>
-        /// Leaves the lists empty, not reinitialised: sites must be rebuilt with Initialize before
-        /// CollectTested has any effect.
+        /// Zeroes every site and empties the bin lists, as Initialize does, so the next tested
+        /// unit counts from zero.
         /// </summary>
         public void ClearData()
         {
-            DeviceStatistics.Clear();
-            SoftwareBinInformation.Clear();
-            HardwareBinInformation.Clear();
+            Initialize();
         }
 
 
-        private void UpdateBinningPercentage()
+        private void UpdateBinningPercentage(List<BinInformation> binInformation)
         {
-            int totalBins = SoftwareBinInformation.Sum(b => b.BinCount);
-            foreach (var bin in SoftwareBinInformation)
+            int totalBins = binInformation.Sum(b => b.BinCount);
+            foreach (var bin in binInformation)
             {
                 // Example: counts 3 and 1 give 75 and 25. The zero guard covers an empty total so
                 // no division by zero occurs.
@@ -126,7 +148,19 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
         // 结果输出CSV文件
         private void OutCsvFile(string filePath)
         {
+            var lines = new List<string> { "Site,TotalTested,TotalPassed,TotalFailed,Yield" };
+            lines.AddRange(DeviceStatistics.Select(d => FormattableString.Invariant(
+                $"{d.SiteName},{d.TotalTested},{d.TotalPassed},{d.TotalFailed},{d.Yieid}")));
+            lines.Add("Site,SoftwareBinNo,BinType,BinDescription,BinCount,BinningPercentage");
+            lines.AddRange(SoftwareBinInformation.Select(BinCsvLine));
+            lines.Add("Site,HardwareBinNo,BinType,BinDescription,BinCount,BinningPercentage");
+            lines.AddRange(HardwareBinInformation.Select(BinCsvLine));
+            // 描述为中文，按UTF-8（带BOM）写出
+            File.WriteAllLines(filePath, lines, Encoding.UTF8);
         }
+
+        private static string BinCsvLine(BinInformation b) => FormattableString.Invariant(
+            $"{b.SiteName},{b.SoftwareBinNo},{b.BinType},{b.BinDescription},{b.BinCount},{b.BinningPercentage}");
     }
 
     public class DeviceStatistic
