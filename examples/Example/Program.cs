@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using SdkLibrary.Maths.Statistics.BinStatistics;
 using Tools.CQ.LI.Maths;
 using Tools.CQ.LI.Service;
@@ -49,4 +48,4 @@ foreach (var d in csv.DeviceStatistics)
 foreach (var b in bins.GetStatistics())
     Console.WriteLine($"Bin {b.BinNo}: {b.Count} ({b.Percentage:F1}%), alarm {b.IsAlarm}");
 Console.WriteLine($"Files written: {Path.GetFullPath(ProductStatistics.dataFilePath)}, "
-    + string.Join(", ", new[] { ".json", ".csv" }.Select(ext => Path.GetFullPath("CsvStatisticsServiceData" + ext))));
+    + $"{Path.GetFullPath("CsvStatisticsServiceData.json")}, {Path.GetFullPath("CsvStatisticsServiceData.csv")}");

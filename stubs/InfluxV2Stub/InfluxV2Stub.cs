@@ -103,7 +103,7 @@ namespace InfluxV2Stub
         /// measurement[,tag=value...] field=value[,field=value...] [timestamp]; null when the line
         /// does not parse. Escaped characters are not supported.
         /// </summary>
-        public static LinePoint Parse(string line)
+        private static LinePoint Parse(string line)
         {
             var parts = SplitOutsideQuotes(line, ' ');
             if (parts.Count < 2 || parts.Count > 3)
@@ -163,9 +163,10 @@ namespace InfluxV2Stub
         public static void Main(string[] args)
         {
             string Arg(int i, string fallback) => args.Length > i ? args[i] : fallback;
-            using var server = new InfluxV2StubServer(Arg(0, "http://localhost:8086/"), Arg(1, "org"), Arg(2, "bucket"), Arg(3, "token"));
+            var url = Arg(0, "http://localhost:8086/");
+            using var server = new InfluxV2StubServer(url, Arg(1, "org"), Arg(2, "bucket"), Arg(3, "token"));
             server.Start();
-            Console.WriteLine($"InfluxDB 2.x stand-in listening on {Arg(0, "http://localhost:8086/")}; press Ctrl+C to stop.");
+            Console.WriteLine($"InfluxDB 2.x stand-in listening on {url}; press Ctrl+C to stop.");
             System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
         }
     }
