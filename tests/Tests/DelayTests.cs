@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using Tools.CQ.LI.Maths;
@@ -33,6 +34,21 @@ namespace Tests
             }
             Assert.Throws<ArgumentOutOfRangeException>(() => delay(0));
             Assert.Throws<ArgumentOutOfRangeException>(() => delay(1001));
+        }
+
+        [Fact]
+        public void PrecisionDelayEndsCloseToTheTimeAsked()
+        {
+            var over = new List<double>();
+            for (int i = 0; i < 11; i++)
+            {
+                var sw = Stopwatch.StartNew();
+                PrecisionDelay.DelayMilliseconds(5);
+                over.Add(sw.Elapsed.TotalMilliseconds - 5);
+            }
+            over.Sort();
+            // A Thread.Sleep(1) inside the wait overshoots by a large part of a millisecond or more.
+            Assert.True(over[5] < 0.1, $"median overshoot {over[5]} ms");
         }
 
         [Fact]

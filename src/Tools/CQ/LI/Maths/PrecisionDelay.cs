@@ -28,7 +28,7 @@ namespace Tools.CQ.LI.Maths
                 // 分级等待策略
                 if (remainingTicks > Stopwatch.Frequency / 5000) // >0.2ms
                 {
-                    spinWait.SpinOnce(); // 轻量级等待
+                    spinWait.SpinOnce(sleep1Threshold: -1); // 轻量级等待，不用Sleep(1)
                 }
                 else // <=0.2ms
                 {

@@ -289,9 +289,8 @@ namespace Tools.CQ.LI.Maths
                 fs.Flush(flushToDisk: true); // 强制刷新
             }
 
-            // 复制后删除临时文件
-            File.Copy(tempPath, dataFilePath, true);
-            File.Delete(tempPath);
+            // 用临时文件替换数据文件（重命名，不会留下写了一半的文件）
+            File.Move(tempPath, dataFilePath, true);
         }
 
         /// <summary>
