@@ -7,7 +7,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Tools.CQ.LI.interfaces;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace Tools.CQ.LI.Maths
 {
@@ -72,7 +71,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 数据文件路径
         /// </summary>
-        public static string dataFilePath = $"energy_statistics.json";
+        public static string dataFilePath = "energy_statistics.json";
 
         private float _averagePeriod;
 
@@ -312,7 +311,7 @@ namespace Tools.CQ.LI.Maths
             if (total > 0)
                 AveragePeriod += (cycle - AveragePeriod) / total;
             if (cycle > 0)
-                CurrentUPH = (float)3600000f / cycle; // 每小时放产品数量
+                CurrentUPH = 3600000f / cycle; // 每小时放产品数量
 
             recentCycles.Enqueue(cycle); // 一次只接收一个，出一个
 
@@ -322,10 +321,10 @@ namespace Tools.CQ.LI.Maths
 
             var recentAverage = recentCycles.Average(); // 平均值
             if (recentAverage > 0)
-                RecentUph = (float)3600000f / recentAverage;
+                RecentUph = 3600000f / recentAverage;
 
             if (total > 0)
-                UnitsPerHour = (float)3600000f / AveragePeriod;
+                UnitsPerHour = 3600000f / AveragePeriod;
 
             MovingTime = CycleTime - TestingTime;
             // Every sample writes to disk synchronously with write-through, so SetData costs a
