@@ -114,7 +114,6 @@ namespace Tools.CQ.LI.Maths
             private set { SetField(ref _cycleTime, value); }
         }
 
-        // 在 ProductStatistics 中实现 IMetricProvider
         public IDictionary<string, object> Fields => this.ToJson();   // 动态字段
 
         private long _goCount;
